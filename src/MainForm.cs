@@ -283,9 +283,9 @@ namespace Dr19050huDamLossFunFix
             //back to the parent directory. assuming Hazus_MH_Path\working\dr19050he\
             DirectoryInfo Hazus_MH1 = currentDir.Directory.Parent;
 
-            // Unlike Program, this path is fixed rather than derived from the executable's
-            // location. If the file is missing, the method returns without patching.
-            FileInfo settingXmlFile = new FileInfo("D:\\\\Program Files (x86)\\\\Hazus-MH\\Settings.xml"); 
+            // As in Program, Settings.xml is expected in the parent of the executable's folder. If
+            // the file is missing, the method returns without patching.
+            FileInfo settingXmlFile = new FileInfo(Hazus_MH1.FullName + "\\Settings.xml");
             if (!settingXmlFile.Exists)
             {
                 DialogResult result=  MessageBox.Show("The patch is unable to locate Hazus-MH installed directory. If the Hazus application is not fully installed on this machine and to this location, please contact the Hazus Help Desk for assistance with installing the patch.", "Hazus-MH Patch", MessageBoxButtons.OK);
@@ -404,6 +404,8 @@ namespace Dr19050huDamLossFunFix
             this.listView = new System.Windows.Forms.ListView();
             this.butnCancel = new System.Windows.Forms.Button();
             this.btnOKs = new System.Windows.Forms.Button();
+            this.columnFolder = new System.Windows.Forms.ColumnHeader();
+            this.columnStatus = new System.Windows.Forms.ColumnHeader();
             this.SuspendLayout();
             // 
             // btnSelectFolder
@@ -421,6 +423,9 @@ namespace Dr19050huDamLossFunFix
             this.listView.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
             | System.Windows.Forms.AnchorStyles.Left)
             | System.Windows.Forms.AnchorStyles.Right));
+            this.listView.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
+            this.columnFolder,
+            this.columnStatus});
             this.listView.Location = new System.Drawing.Point(12, 26);
             this.listView.MultiSelect = false;
             this.listView.Name = "listView";
@@ -428,6 +433,15 @@ namespace Dr19050huDamLossFunFix
             this.listView.TabIndex = 1;
             this.listView.UseCompatibleStateImageBehavior = false;
             this.listView.View = System.Windows.Forms.View.Details;
+            // 
+            // columnFolder
+            // 
+            this.columnFolder.Text = "Folder";
+            this.columnFolder.Width = 340;
+            // 
+            // columnStatus
+            // 
+            this.columnStatus.Text = "Status";
             // 
             // butnCancel
             // 
@@ -463,6 +477,7 @@ namespace Dr19050huDamLossFunFix
             this.Location = new System.Drawing.Point(100, 100);
             this.Name = "MainForm";
             this.Text = "Pacth Hurrican Loss";
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
             this.ResumeLayout(false);
 
         }
@@ -473,6 +488,8 @@ namespace Dr19050huDamLossFunFix
         private ListView listView;
         private Button butnCancel;
         private Button btnOKs;
+        private ColumnHeader columnFolder;
+        private ColumnHeader columnStatus;
 
     }
 

@@ -1,0 +1,21 @@
+"""Stand-in for SQL Server's statement execution, shared by stubs/SQLCMD.EXE and stubs/sqlserver.py:
+runs SQL text against the SQLite file that stands in for the server's database."""
+import os
+import sqlite3
+
+
+def connect():
+    """Opens the store named by STUB_SQL_DB; transactions are begun and ended by the caller."""
+    return sqlite3.connect(os.environ['STUB_SQL_DB'], isolation_level=None)
+
+
+def run(conn, sql):
+    """Runs the statements of sql one by one; the first that fails raises sqlite3.Error."""
+    statement = ''
+    for line in sql.splitlines(True):
+        statement += line
+        if sqlite3.complete_statement(statement):
+            conn.execute(statement)
+            statement = ''
+    if statement.strip():
+        conn.execute(statement)

@@ -1,0 +1,51 @@
+using System.IO;
+using Xunit;
+
+namespace Dr19050huDamLossFunFix.Tests
+{
+    /// <summary>Program.Main, the silent patch, run from the stand-in install's patch folder.</summary>
+    public class SilentPatchTests
+    {
+        const string Exe = "Dr19050huDamLossFunFix.exe";
+
+        [Fact]
+        public void PatchesFilesAndDatabase()
+        {
+            using (Ui ui = new Ui())
+            {
+                ui.Start(ui.Patch, Exe, ui.Patch);
+                ui.Answer("Hazus-MH", "OK");
+                Assert.True(ui.Exited());
+                Assert.Equal("new dll", ui.Read("bin/hu/huaAnalysis.dll"));
+                Assert.Equal("old dll", ui.Read("bin/hu/huaAnalysis.dll.org"));
+                Assert.Equal("new loss", ui.Read("Data/HU/huAggrAnalysisFunctions.Loss"));
+                Assert.Equal("old loss", ui.Read("Data/HU/huAggrAnalysisFunctions.Loss.org"));
+                Assert.Equal("[(0.5,), (0.25,)]", ui.Sql("SELECT Factor FROM huDamLossFun ORDER BY Id"));
+            }
+        }
+
+        [Fact]
+        public void FailsWithoutSettingsOrWithFailingScript()
+        {
+            using (Ui ui = new Ui())
+            {
+                // No Settings.xml above the exe's folder: the message, nothing copied.
+                string outside = Path.Combine(ui.Root, "bin", "patch");
+                Directory.CreateDirectory(outside);
+                foreach (string file in Directory.GetFiles(ui.Patch)) { File.Copy(file, Path.Combine(outside, Path.GetFileName(file))); }
+                ui.Start(outside, Exe, outside);
+                ui.Answer("Hazus-MH Patch", "OK");
+                Assert.True(ui.Exited());
+                Assert.Equal("old dll", ui.Read("bin/hu/huaAnalysis.dll"));
+
+                // sqlcmd fails on the script's second statement: reported, the store keeps the first.
+                File.WriteAllText(Path.Combine(ui.Patch, "Dr19050syHazusDB.sql"),
+                    "UPDATE huDamLossFun SET Factor = 2 WHERE Id = 1;\nGO\nUPDATE missing SET Factor = 3;\n");
+                ui.Start(ui.Patch, Exe, ui.Patch);
+                ui.Answer("Hazus-MH", "OK");
+                Assert.True(ui.Exited());
+                Assert.Equal("[(2.0,), (1.0,)]", ui.Sql("SELECT Factor FROM huDamLossFun ORDER BY Id"));
+            }
+        }
+    }
+}

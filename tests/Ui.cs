@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Dr19050huDamLossFunFix.Tests
+{
+    /// <summary>
+    /// A stand-in install made by stubs/standin-install, the patch programs started in it under mono,
+    /// and their windows driven with xdotool on the display that xvfb-run gives.
+    /// </summary>
+    sealed class Ui : IDisposable
+    {
+        static readonly string Top = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "hz-" + Guid.NewGuid().ToString("N"));
+        public Process Program;
+
+        public Ui()
+        {
+            Run("bash", Path.Combine(Top, "stubs/standin-install") + " " + Root);
+        }
+
+        public string Patch { get { return Path.Combine(Root, "patch"); } }
+
+        public string Read(string file) { return File.ReadAllText(Path.Combine(Root, file)).Trim(); }
+
+        public string Sql(string query)
+        {
+            return Run("python3", "-c \"import sqlite3,sys; print(sqlite3.connect(sys.argv[1]).execute(sys.argv[2]).fetchall())\" " + Path.Combine(Root, "sql.db") + " \"" + query + "\"").Trim();
+        }
+
+        /// <summary>Starts exe (in folder) under mono, working in cwd, with the install's environment.</summary>
+        public void Start(string folder, string exe, string cwd)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(folder, exe)) { UseShellExecute = false, WorkingDirectory = cwd };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+            info.EnvironmentVariables["STUB_SQL_DB"] = Path.Combine(Root, "sql.db");
+            info.EnvironmentVariables["PATH"] = Path.Combine(Top, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            Program = Process.Start(info);
+        }
+
+        /// <summary>The visible window of that exact name, waited for.</summary>
+        public string Window(string name)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                string id = Run("xdotool", "search --onlyvisible --name \"^" + name + "$\"").Trim();
+                if (id.Length > 0) { return id.Split('\n')[0]; }
+                Thread.Sleep(100);
+            }
+            throw new Exception("no window " + name);
+        }
+
+        public bool Shown(string name)
+        {
+            Thread.Sleep(1000);
+            return Run("xdotool", "search --onlyvisible --name \"^" + name + "$\"").Trim().Length > 0;
+        }
+
+        public void Click(string button)
+        {
+            Run("xdotool", "mousemove --window " + Window(button) + " 5 5 click 1");
+        }
+
+        /// <summary>Waits for the dialog with that caption, clicks its button and waits for it to close.</summary>
+        public void Answer(string caption, string button)
+        {
+            string id = Window(caption);
+            Click(button);
+            for (int i = 0; i < 100 && Run("xdotool", "search --onlyvisible --name \"^" + caption + "$\"").Contains(id); i++) { Thread.Sleep(100); }
+        }
+
+        /// <summary>How much of a part of the window (ImageMagick geometry) is drawn on, 0 when it is all white.</summary>
+        public double Ink(string window, string crop)
+        {
+            return 1 - double.Parse(Run("import", "-window " + Window(window) + " -crop " + crop + " -format %[fx:mean] info:"), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public bool Exited() { return Program.WaitForExit(20000); }
+
+        public static string Run(string file, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (Program != null && !Program.HasExited) { Program.Kill(); }
+            Run("rm", "-rf " + Root);
+        }
+    }
+}
