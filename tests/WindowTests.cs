@@ -1,0 +1,66 @@
+using System.IO;
+using Xunit;
+
+namespace Dr19050huDamLossFunFix.Tests
+{
+    /// <summary>MainForm, started by Dr19050huDamLossFunFixForm.exe and driven in its window.</summary>
+    public class WindowTests
+    {
+        const string Exe = "Dr19050huDamLossFunFixForm.exe";
+        const string Title = "Pacth Hurrican Loss";
+        // Parts of the window's list: its first row, and the rows below that.
+        const string FirstRow = "480x14+16+50", LaterRows = "480x40+16+68";
+
+        /// <summary>A copy of the patch folder outside the install: the automatic attempt finds nothing.</summary>
+        static string Outside(Ui ui)
+        {
+            string outside = Path.Combine(ui.Root, "away", "patch");
+            Directory.CreateDirectory(outside);
+            foreach (string file in Directory.GetFiles(ui.Patch)) { File.Copy(file, Path.Combine(outside, Path.GetFileName(file))); }
+            return outside;
+        }
+
+        /// <summary>Started outside an install, working in folder, and that folder picked.</summary>
+        static void StartAndSelect(Ui ui, string folder)
+        {
+            ui.Start(Outside(ui), Exe, folder);
+            ui.Answer("Hazus-MH Patch", "OK");
+            ui.Window(Title);
+            ui.Click("Select Hazus-MH Folder");
+            ui.Answer("Browse For Folder", "OK");
+        }
+
+        [Fact]
+        public void RejectsFolderWithoutSettingsAndAsksBeforeClosing()
+        {
+            using (Ui ui = new Ui())
+            {
+                StartAndSelect(ui, Path.Combine(ui.Root, "bin"));
+                ui.Answer("Hazus-MH Patch", "OK");
+                Assert.Equal(0, ui.Ink(Title, FirstRow));
+                Assert.False(ui.Shown("Start Patch"));
+
+                ui.Click("Cancel");
+                ui.Answer("Form Closing", "No");
+                Assert.True(ui.Shown(Title));
+                ui.Click("Cancel");
+                ui.Answer("Form Closing", "Yes");
+                Assert.True(ui.Exited());
+            }
+        }
+
+        [Fact]
+        public void ListsSelectedInstall()
+        {
+            using (Ui ui = new Ui())
+            {
+                StartAndSelect(ui, ui.Root);
+                ui.Window("Start Patch");
+                Assert.True(ui.Ink(Title, FirstRow) > 0);
+                Assert.Equal(0, ui.Ink(Title, LaterRows));
+                ui.Click("Select Hazus-MH Folder");
+                Assert.False(ui.Shown("Browse For Folder"));
+            }
+        }
+    }
+}
