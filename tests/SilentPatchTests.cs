@@ -16,11 +16,7 @@ namespace Dr19050huDamLossFunFix.Tests
                 ui.Start(ui.Patch, Exe, ui.Patch);
                 ui.Answer("Hazus-MH", "OK");
                 Assert.True(ui.Exited());
-                Assert.Equal("new dll", ui.Read("bin/hu/huaAnalysis.dll"));
-                Assert.Equal("old dll", ui.Read("bin/hu/huaAnalysis.dll.org"));
-                Assert.Equal("new loss", ui.Read("Data/HU/huAggrAnalysisFunctions.Loss"));
-                Assert.Equal("old loss", ui.Read("Data/HU/huAggrAnalysisFunctions.Loss.org"));
-                Assert.Equal("[(0.5,), (0.25,)]", ui.Sql("SELECT Factor FROM huDamLossFun ORDER BY Id"));
+                ui.AssertPatched();
             }
         }
 

@@ -16,7 +16,7 @@ namespace Dr19050huDamLossFunFix.Tests
     {
         static readonly string Top = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
         public readonly string Root = Path.Combine(Path.GetTempPath(), "hz-" + Guid.NewGuid().ToString("N"));
-        public Process Program;
+        public Process Program, Server;
 
         public Ui()
         {
@@ -41,6 +41,29 @@ namespace Dr19050huDamLossFunFix.Tests
             info.EnvironmentVariables["STUB_SQL_DB"] = Path.Combine(Root, "sql.db");
             info.EnvironmentVariables["PATH"] = Path.Combine(Top, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             Program = Process.Start(info);
+        }
+
+        /// <summary>Starts stubs/sqlserver.py on the port of the stand-in Settings.xml and waits for it.</summary>
+        public void Serve()
+        {
+            ProcessStartInfo info = new ProcessStartInfo("python3", Path.Combine(Top, "stubs/sqlserver.py") + " 14330") { UseShellExecute = false };
+            info.EnvironmentVariables["STUB_SQL_DB"] = Path.Combine(Root, "sql.db");
+            Server = Process.Start(info);
+            for (int i = 0; i < 100; i++)
+            {
+                try { new System.Net.Sockets.TcpClient("127.0.0.1", 14330).Close(); return; }
+                catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
+            }
+        }
+
+        /// <summary>Both install files hold the payload, the backups the old contents, the store the script's change.</summary>
+        public void AssertPatched()
+        {
+            Assert.Equal("new dll", Read("bin/hu/huaAnalysis.dll"));
+            Assert.Equal("old dll", Read("bin/hu/huaAnalysis.dll.org"));
+            Assert.Equal("new loss", Read("Data/HU/huAggrAnalysisFunctions.Loss"));
+            Assert.Equal("old loss", Read("Data/HU/huAggrAnalysisFunctions.Loss.org"));
+            Assert.Equal("[(0.5,), (0.25,)]", Sql("SELECT Factor FROM huDamLossFun ORDER BY Id"));
         }
 
         /// <summary>The visible window of that exact name, waited for.</summary>
@@ -95,7 +118,10 @@ namespace Dr19050huDamLossFunFix.Tests
 
         public void Dispose()
         {
-            if (Program != null && !Program.HasExited) { Program.Kill(); }
+            foreach (Process process in new[] { Program, Server })
+            {
+                if (process != null && !process.HasExited) { process.Kill(); }
+            }
             Run("rm", "-rf " + Root);
         }
     }

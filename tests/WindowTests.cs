@@ -50,16 +50,54 @@ namespace Dr19050huDamLossFunFix.Tests
         }
 
         [Fact]
-        public void ListsSelectedInstall()
+        public void ListsAndPatchesSelectedInstall()
         {
             using (Ui ui = new Ui())
             {
+                ui.Serve();
                 StartAndSelect(ui, ui.Root);
                 ui.Window("Start Patch");
                 Assert.True(ui.Ink(Title, FirstRow) > 0);
                 Assert.Equal(0, ui.Ink(Title, LaterRows));
                 ui.Click("Select Hazus-MH Folder");
                 Assert.False(ui.Shown("Browse For Folder"));
+
+                ui.Click("Start Patch");
+                ui.Answer("Hazus-MH", "OK");
+                ui.Answer("Form Closing", "Yes");
+                Assert.True(ui.Exited());
+                ui.AssertPatched();
+            }
+        }
+
+        [Fact]
+        public void PatchesAtStartInsideInstall()
+        {
+            using (Ui ui = new Ui())
+            {
+                ui.Serve();
+                ui.Start(ui.Patch, Exe, ui.Patch);
+                ui.Answer("Hazus-MH", "OK");
+                ui.Window(Title);
+                ui.AssertPatched();
+            }
+        }
+
+        [Fact]
+        public void RollsBackFailingScript()
+        {
+            using (Ui ui = new Ui())
+            {
+                ui.Serve();
+                File.WriteAllText(Path.Combine(ui.Patch, "Dr19050syHazusDB.sql"),
+                    "UPDATE huDamLossFun SET Factor = 2 WHERE Id = 1;\nUPDATE missing SET Factor = 3;\n");
+                StartAndSelect(ui, ui.Root);
+                ui.Click("Start Patch");
+                ui.Answer("Hazus-MH Patch", "OK");
+                ui.Answer("Hazus-MH", "OK");
+                ui.Answer("Form Closing", "Yes");
+                Assert.True(ui.Exited());
+                Assert.Equal("[(1.0,), (1.0,)]", ui.Sql("SELECT Factor FROM huDamLossFun ORDER BY Id"));
             }
         }
     }
