@@ -26,9 +26,7 @@ namespace Dr19050huDamLossFunFix.Tests
             using (Ui ui = new Ui())
             {
                 // No Settings.xml above the exe's folder: the message, nothing copied.
-                string outside = Path.Combine(ui.Root, "bin", "patch");
-                Directory.CreateDirectory(outside);
-                foreach (string file in Directory.GetFiles(ui.Patch)) { File.Copy(file, Path.Combine(outside, Path.GetFileName(file))); }
+                string outside = ui.CopyPatch("bin/patch");
                 ui.Start(outside, Exe, outside);
                 ui.Answer("Hazus-MH Patch", "OK");
                 Assert.True(ui.Exited());

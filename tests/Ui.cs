@@ -25,6 +25,15 @@ namespace Dr19050huDamLossFunFix.Tests
 
         public string Patch { get { return Path.Combine(Root, "patch"); } }
 
+        /// <summary>A copy of the patch folder at folder (below the root), outside the install's own patch folder.</summary>
+        public string CopyPatch(string folder)
+        {
+            string copy = Path.Combine(Root, folder);
+            Directory.CreateDirectory(copy);
+            foreach (string file in Directory.GetFiles(Patch)) { File.Copy(file, Path.Combine(copy, Path.GetFileName(file))); }
+            return copy;
+        }
+
         public string Read(string file) { return File.ReadAllText(Path.Combine(Root, file)).Trim(); }
 
         public string Sql(string query)

@@ -11,19 +11,10 @@ namespace Dr19050huDamLossFunFix.Tests
         // Parts of the window's list: its first row, and the rows below that.
         const string FirstRow = "480x14+16+50", LaterRows = "480x40+16+68";
 
-        /// <summary>A copy of the patch folder outside the install: the automatic attempt finds nothing.</summary>
-        static string Outside(Ui ui)
-        {
-            string outside = Path.Combine(ui.Root, "away", "patch");
-            Directory.CreateDirectory(outside);
-            foreach (string file in Directory.GetFiles(ui.Patch)) { File.Copy(file, Path.Combine(outside, Path.GetFileName(file))); }
-            return outside;
-        }
-
         /// <summary>Started outside an install, working in folder, and that folder picked.</summary>
         static void StartAndSelect(Ui ui, string folder)
         {
-            ui.Start(Outside(ui), Exe, folder);
+            ui.Start(ui.CopyPatch("away/patch"), Exe, folder);
             ui.Answer("Hazus-MH Patch", "OK");
             ui.Window(Title);
             ui.Click("Select Hazus-MH Folder");
