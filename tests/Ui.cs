@@ -80,17 +80,22 @@ namespace Dr19050huDamLossFunFix.Tests
         {
             for (int i = 0; i < 300; i++)
             {
-                string id = Run("xdotool", "search --onlyvisible --name \"^" + name + "$\"").Trim();
+                string id = Find(name);
                 if (id.Length > 0) { return id.Split('\n')[0]; }
                 Thread.Sleep(100);
             }
             throw new Exception("no window " + name);
         }
 
+        string Find(string name)
+        {
+            return Run("xdotool", "search --onlyvisible --name \"^" + name + "$\"").Trim();
+        }
+
         public bool Shown(string name)
         {
             Thread.Sleep(1000);
-            return Run("xdotool", "search --onlyvisible --name \"^" + name + "$\"").Trim().Length > 0;
+            return Find(name).Length > 0;
         }
 
         public void Click(string button)
@@ -103,7 +108,7 @@ namespace Dr19050huDamLossFunFix.Tests
         {
             string id = Window(caption);
             Click(button);
-            for (int i = 0; i < 100 && Run("xdotool", "search --onlyvisible --name \"^" + caption + "$\"").Contains(id); i++) { Thread.Sleep(100); }
+            for (int i = 0; i < 100 && Find(caption).Contains(id); i++) { Thread.Sleep(100); }
         }
 
         /// <summary>How much of a part of the window (ImageMagick geometry) is drawn on, 0 when it is all white.</summary>
