@@ -18,6 +18,11 @@ def token(kind, body):
     return bytes([kind]) + struct.pack('<H', len(body)) + body
 
 
+def after_headers(body):
+    """A batch's or transaction request's body without its ALL_HEADERS."""
+    return body[struct.unpack('<I', body[:4])[0]:]
+
+
 def done(status=0):
     return b'\xfd' + struct.pack('<HHQ', status, 0, 0)
 
@@ -25,7 +30,7 @@ def done(status=0):
 class Session(socketserver.BaseRequestHandler):
     def receive(self):
         """One message: its type and its body, joined from its packets; None when the client is gone."""
-        kind, body = None, b''
+        body = b''
         while True:
             header = self.read(8)
             if header is None:
@@ -65,7 +70,7 @@ class Session(socketserver.BaseRequestHandler):
             elif kind == 0x10:  # login
                 self.send(token(0xad, b'\x01\x74\x00\x00\x04' + b_varchar('sqlserver.py') + b'\x00\x00\x00\x01') + done())
             elif kind == 0x0e:  # transaction manager request
-                request = struct.unpack('<H', body[struct.unpack('<I', body[:4])[0]:][:2])[0]
+                request = struct.unpack('<H', after_headers(body)[:2])[0]
                 if request == 5:
                     conn.execute('BEGIN')
                     change = b'\x08' + descriptor + b'\x00'
@@ -74,7 +79,7 @@ class Session(socketserver.BaseRequestHandler):
                     change = (b'\x09' if request == 7 else b'\x0a') + b'\x00' + descriptor
                 self.send(token(0xe3, change) + done())
             elif kind == 0x01:  # SQL batch
-                text = body[struct.unpack('<I', body[:4])[0]:].decode('utf-16-le')
+                text = after_headers(body).decode('utf-16-le')
                 try:
                     sqlrun.run(conn, text)
                     self.send(done())

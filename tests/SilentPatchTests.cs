@@ -32,7 +32,7 @@ namespace Dr19050huDamLossFunFix.Tests
                 Assert.True(ui.Exited());
                 Assert.Equal("old dll", ui.Read("bin/hu/huaAnalysis.dll"));
 
-                // sqlcmd fails on the script's second statement: reported, the store keeps the first.
+                // sqlcmd fails on the script's second batch: the program ends, the store keeps the first batch.
                 File.WriteAllText(Path.Combine(ui.Patch, "Dr19050syHazusDB.sql"),
                     "UPDATE huDamLossFun SET Factor = 2 WHERE Id = 1;\nGO\nUPDATE missing SET Factor = 3;\n");
                 ui.Start(ui.Patch, Exe, ui.Patch);
