@@ -45,7 +45,7 @@ namespace Dr19050huDamLossFunFix
             // Opens the 32-bit registry view of the settings key for writing. The ProgPath read
             // here is superseded when the chosen folder passes checkHazusInstallationPath.
             r1 = hklm.OpenSubKey(@"Software\Wow6432Node\FEMA\Hazus-MH\General", true);
-            Hazus_MH_Path = (string)r1.GetValue("ProgPath");
+            Hazus_MH_Path = (string)r1?.GetValue("ProgPath");
             var dialog = new CommonOpenFileDialog();
             dialog.IsFolderPicker = true;
             if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
@@ -97,27 +97,28 @@ namespace Dr19050huDamLossFunFix
             connectionBuilder.Password = sqlPassword;
             string connectionStr = connectionBuilder.ConnectionString;
             SqlConnection connection = new SqlConnection(connectionStr);
-            connection.Open();
-            // All statements in the script run in one transaction, which is committed only if
-            // ExecuteNonQuery returns. The file goes to the server as a single batch, so it cannot
-            // contain sqlcmd-style GO separator lines.
-            SqlTransaction tran = connection.BeginTransaction("SampleTransaction");
-            SqlCommand command = connection.CreateCommand();
-            command.Connection = connection;
-            command.Transaction = tran;
-            
+            SqlTransaction tran = null;
             try
             {
+                connection.Open();
+                // All statements in the script run in one transaction, which is committed only if
+                // ExecuteNonQuery returns. The file goes to the server as a single batch, so it cannot
+                // contain sqlcmd-style GO separator lines.
+                tran = connection.BeginTransaction("SampleTransaction");
+                SqlCommand command = connection.CreateCommand();
+                command.Connection = connection;
+                command.Transaction = tran;
+
                 command.CommandText = System.IO.File.ReadAllText(currentDir.DirectoryName + "\\Dr19050syHazusDB.sql");
                 command.ExecuteNonQuery();
                 tran.Commit();
                
             }
-            catch (SqlException)
+            catch (Exception)
             {
                 try
                 {
-                    tran.Rollback();
+                    tran?.Rollback();
                 }
                 catch (Exception)
                 {
@@ -126,6 +127,10 @@ namespace Dr19050huDamLossFunFix
                 }
                 MessageBox.Show("There is an exception while patching syHazusDB, please check Hazus-MH support.", "Hazus-MH Patch", MessageBoxButtons.OK);
                 return false;
+            }
+            finally
+            {
+                connection.Close();
             }
 
             return true;
@@ -302,14 +307,15 @@ namespace Dr19050huDamLossFunFix
                 {
                     MessageBox.Show("Pacthing failed, please contact Hazus-MH support.", "Hazus-MH", MessageBoxButtons.OK);
                 }
-                Application.Exit();
+                // The message loop has not started, where Application.Exit closes nothing: end the process.
+                Environment.Exit(0);
             }   
         }
 
         /// <summary>
         /// Reads the server, password and user id into fields that patchDR19050 uses for its
-        /// connection. These fields are overwritten even when the result is false. If a settings
-        /// element is absent, SelectSingleNode returns null and the InnerText access throws.
+        /// connection. These fields are overwritten even when the result is false. An absent or blank
+        /// server, password or user id makes the result false.
         /// </summary>
         private bool checkHazusInstallationPath(FileInfo file)
         {
@@ -319,20 +325,20 @@ namespace Dr19050huDamLossFunFix
             xmlDoc.Load(file.FullName);
             XmlNode node;
             node = xmlDoc.SelectSingleNode("/HazusSettings/General/ServerName");
-            severName = node.InnerText.Trim();
-            if (severName == null)
+            severName = node?.InnerText.Trim();
+            if (string.IsNullOrEmpty(severName))
             {
                 bResult = false;
             }
             node= xmlDoc.SelectSingleNode("/HazusSettings/General/Password");
-            sqlPassword = node.InnerText.Trim();
-            if (sqlPassword == null)
+            sqlPassword = node?.InnerText.Trim();
+            if (string.IsNullOrEmpty(sqlPassword))
             {
                 bResult = false;
             }
             node= xmlDoc.SelectSingleNode("/HazusSettings/General/UserID");
-            sqlUserId=node.InnerText.Trim();
-            if (sqlUserId == null)
+            sqlUserId=node?.InnerText.Trim();
+            if (string.IsNullOrEmpty(sqlUserId))
             {
                 bResult = false;
             }
@@ -344,7 +350,7 @@ namespace Dr19050huDamLossFunFix
                 bResult = false;
             }
             node = xmlDoc.DocumentElement.SelectSingleNode("/HazusSettings/General/SystemCatalog");
-            systemCatalog = node.InnerText.Trim();
+            systemCatalog = node?.InnerText.Trim();
 
             directoryExists = Directory.Exists(file.DirectoryName + "\\data\\hu");
             if (!directoryExists)

@@ -71,20 +71,20 @@ namespace Dr19050huDamLossFunFix
             xmlDoc.Load(file.FullName);
             XmlNode node;
             node = xmlDoc.SelectSingleNode("/HazusSettings/General/ServerName");
-            severName = node.InnerText.Trim();
-            if (severName == null)
+            severName = node?.InnerText.Trim();
+            if (string.IsNullOrEmpty(severName))
             {
                 bResult = false;
             }
             node= xmlDoc.SelectSingleNode("/HazusSettings/General/Password");
-            sqlPassword = node.InnerText.Trim();
-            if (sqlPassword == null)
+            sqlPassword = node?.InnerText.Trim();
+            if (string.IsNullOrEmpty(sqlPassword))
             {
                 bResult = false;
             }
             node= xmlDoc.SelectSingleNode("/HazusSettings/General/UserID");
-            sqlUserId=node.InnerText.Trim();
-            if (sqlUserId == null)
+            sqlUserId=node?.InnerText.Trim();
+            if (string.IsNullOrEmpty(sqlUserId))
             {
                 bResult = false;
             }
@@ -94,7 +94,7 @@ namespace Dr19050huDamLossFunFix
                 bResult = false;
             }
             node = xmlDoc.DocumentElement.SelectSingleNode("/HazusSettings/General/SystemCatalog");
-            systemCatalog = node.InnerText.Trim();
+            systemCatalog = node?.InnerText.Trim();
 
             directoryExists = Directory.Exists(file.DirectoryName + "\\data\\hu");
             if (!directoryExists)
@@ -143,9 +143,8 @@ namespace Dr19050huDamLossFunFix
             info.RedirectStandardError = true;
             info.RedirectStandardOutput = true;
 
-            // The timeout is in milliseconds: 50000 means 50 seconds. When it expires the method
-            // returns false, but the process is not killed. Disposing the Process object only
-            // releases the handle.
+            // The timeout is in milliseconds: 50000 means 50 seconds. When it expires the process is
+            // killed and the method returns false.
             int timeout = 50000;
             try
             {
@@ -160,8 +159,12 @@ namespace Dr19050huDamLossFunFix
                     exeProcess.StartInfo = info;
 
                     exeProcess.Start();
+                    // Both pipes are read in the background, so sqlcmd never blocks on a full one.
+                    exeProcess.BeginOutputReadLine();
+                    exeProcess.BeginErrorReadLine();
                     if (!exeProcess.WaitForExit(timeout))
                     {
+                        exeProcess.Kill();
                         System.Console.WriteLine("Timeout");
                         return false;
                     }

@@ -10,12 +10,15 @@ def connect():
 
 
 def run(conn, sql):
-    """Runs the statements of sql one by one; the first that fails raises sqlite3.Error."""
+    """Runs the statements of sql one by one and returns their row counts; the first that fails raises
+    sqlite3.Error."""
+    counts = []
     statement = ''
     for line in sql.splitlines(True):
         statement += line
         if sqlite3.complete_statement(statement):
-            conn.execute(statement)
+            counts.append(conn.execute(statement).rowcount)
             statement = ''
     if statement.strip():
-        conn.execute(statement)
+        counts.append(conn.execute(statement).rowcount)
+    return counts

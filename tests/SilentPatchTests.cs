@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace Dr19050huDamLossFunFix.Tests
@@ -13,6 +14,9 @@ namespace Dr19050huDamLossFunFix.Tests
         {
             using (Ui ui = new Ui())
             {
+                // Enough statements that sqlcmd's "rows affected" lines overfill an unread pipe.
+                string script = Path.Combine(ui.Patch, "Dr19050syHazusDB.sql");
+                File.WriteAllText(script, new StringBuilder().Insert(0, "UPDATE huDamLossFun SET Factor = 3;\n", 5000) + File.ReadAllText(script));
                 ui.Start(ui.Patch, Exe, ui.Patch);
                 ui.Answer("Hazus-MH", "OK");
                 Assert.True(ui.Exited());

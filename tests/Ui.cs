@@ -30,7 +30,7 @@ namespace Dr19050huDamLossFunFix.Tests
         {
             string copy = Path.Combine(Root, folder);
             Directory.CreateDirectory(copy);
-            foreach (string file in Directory.GetFiles(Patch)) { File.Copy(file, Path.Combine(copy, Path.GetFileName(file))); }
+            foreach (string file in Directory.GetFiles(Patch)) { File.Copy(file, Path.Combine(copy, Path.GetFileName(file)), true); }
             return copy;
         }
 

@@ -69,25 +69,33 @@ namespace Dr19050huDamLossFunFix.Tests
                 ui.Serve();
                 ui.Start(ui.Patch, Exe, ui.Patch);
                 ui.Answer("Hazus-MH", "OK");
-                ui.Window(Title);
+                Assert.True(ui.Exited());
                 ui.AssertPatched();
             }
         }
 
         [Fact]
-        public void RollsBackFailingScript()
+        public void FailsWithoutServerAndRollsBackFailingScript()
         {
             using (Ui ui = new Ui())
             {
-                ui.Serve();
-                File.WriteAllText(Path.Combine(ui.Patch, "Dr19050syHazusDB.sql"),
-                    "UPDATE huDamLossFun SET Factor = 2 WHERE Id = 1;\nUPDATE missing SET Factor = 3;\n");
-                StartAndSelect(ui, ui.Root);
-                ui.Click("Start Patch");
-                ui.Answer("Hazus-MH Patch", "OK");
-                ui.Answer("Hazus-MH", "OK");
-                ui.Answer("Form Closing", "Yes");
-                Assert.True(ui.Exited());
+                // First no server, then a server that rolls back the script that fails: each time the
+                // failure is reported and the window closes.
+                foreach (bool serve in new[] { false, true })
+                {
+                    if (serve)
+                    {
+                        ui.Serve();
+                        File.WriteAllText(Path.Combine(ui.Patch, "Dr19050syHazusDB.sql"),
+                            "UPDATE huDamLossFun SET Factor = 2 WHERE Id = 1;\nUPDATE missing SET Factor = 3;\n");
+                    }
+                    StartAndSelect(ui, ui.Root);
+                    ui.Click("Start Patch");
+                    ui.Answer("Hazus-MH Patch", "OK");
+                    ui.Answer("Hazus-MH", "OK");
+                    ui.Answer("Form Closing", "Yes");
+                    Assert.True(ui.Exited());
+                }
                 Assert.Equal("[(1.0,), (1.0,)]", ui.Sql("SELECT Factor FROM huDamLossFun ORDER BY Id"));
             }
         }
