@@ -21,6 +21,17 @@ namespace Dr19050huDamLossFunFix.Tests
             ui.Answer("Browse For Folder", "OK");
         }
 
+        /// <summary>The install picked and patched, the patch's failure reported, the window closed.</summary>
+        static void StartAndFail(Ui ui)
+        {
+            StartAndSelect(ui, ui.Root);
+            ui.Click("Start Patch");
+            ui.Answer("Hazus-MH Patch", "OK");
+            ui.Answer("Hazus-MH", "OK");
+            ui.Answer("Form Closing", "Yes");
+            Assert.True(ui.Exited());
+        }
+
         [Fact]
         public void RejectsFolderWithoutSettingsAndAsksBeforeClosing()
         {
@@ -79,23 +90,14 @@ namespace Dr19050huDamLossFunFix.Tests
         {
             using (Ui ui = new Ui())
             {
-                // First no server, then a server that rolls back the script that fails: each time the
-                // failure is reported and the window closes.
-                foreach (bool serve in new[] { false, true })
-                {
-                    if (serve)
-                    {
-                        ui.Serve();
-                        File.WriteAllText(Path.Combine(ui.Patch, "Dr19050syHazusDB.sql"),
-                            "UPDATE huDamLossFun SET Factor = 2 WHERE Id = 1;\nUPDATE missing SET Factor = 3;\n");
-                    }
-                    StartAndSelect(ui, ui.Root);
-                    ui.Click("Start Patch");
-                    ui.Answer("Hazus-MH Patch", "OK");
-                    ui.Answer("Hazus-MH", "OK");
-                    ui.Answer("Form Closing", "Yes");
-                    Assert.True(ui.Exited());
-                }
+                // No server: the failure is reported and the window closes.
+                StartAndFail(ui);
+
+                // The server rolls back the script that fails.
+                ui.Serve();
+                File.WriteAllText(Path.Combine(ui.Patch, "Dr19050syHazusDB.sql"),
+                    "UPDATE huDamLossFun SET Factor = 2 WHERE Id = 1;\nUPDATE missing SET Factor = 3;\n");
+                StartAndFail(ui);
                 Assert.Equal("[(1.0,), (1.0,)]", ui.Sql("SELECT Factor FROM huDamLossFun ORDER BY Id"));
             }
         }
