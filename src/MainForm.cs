@@ -14,13 +14,13 @@ namespace Dr19050huDamLossFunFix
 {
     public class MainForm : Form
     {
-        private string severName;
+        private string serverName;
         private string sqlPassword;
         private string sqlUserId;
         private string Hazus_MH_Path;
-        private FileInfo currentDir;
+        private FileInfo executableFile;
         private Microsoft.Win32.RegistryKey hklm;
-        private Microsoft.Win32.RegistryKey r1;
+        private Microsoft.Win32.RegistryKey generalKey;
         private string progPath;
         
         public string systemCatalog { get; private set; }
@@ -39,13 +39,13 @@ namespace Dr19050huDamLossFunFix
 
         }
 
-        private void btnOk_Click(object sender, EventArgs e)
+        private void btnSelectFolder_Click(object sender, EventArgs e)
         {
             hklm = Microsoft.Win32.Registry.LocalMachine;
             // Opens the 32-bit registry view of the settings key for writing. The ProgPath read
             // here is superseded when the chosen folder passes checkHazusInstallationPath.
-            r1 = hklm.OpenSubKey(@"Software\Wow6432Node\FEMA\Hazus-MH\General", true);
-            Hazus_MH_Path = (string)r1?.GetValue("ProgPath");
+            generalKey = hklm.OpenSubKey(@"Software\Wow6432Node\FEMA\Hazus-MH\General", true);
+            Hazus_MH_Path = (string)generalKey?.GetValue("ProgPath");
             var dialog = new CommonOpenFileDialog();
             dialog.IsFolderPicker = true;
             if (dialog.ShowDialog() == CommonFileDialogResult.Ok)
@@ -64,7 +64,7 @@ namespace Dr19050huDamLossFunFix
                     ListViewItem item = new ListViewItem(settingXmlFile.DirectoryName);
                     item.SubItems.Add("OK");
                     listView.Items.Add(item);
-                    btnOKs.Visible = true;
+                    btnStartPatch.Visible = true;
                     btnSelectFolder.Enabled = false;
                 }else{//or it is not.
                     MessageBox.Show("Can not get necessary information from Settings.xml, please contact Hazus-MH support.", "Hazus-MH Patch", MessageBoxButtons.OK);
@@ -82,16 +82,16 @@ namespace Dr19050huDamLossFunFix
             if(!patchFile("huaAnalysis.dll", "\\bin\\hu\\huaAnalysis.dll")){return false;}
             if (!patchFile("huAggrAnalysisFunctions.Loss", "\\Data\\HU\\huAggrAnalysisFunctions.Loss")){return false;}
 
-            // The script is looked up next to this executable. currentDir is reset to the
+            // The script is looked up next to this executable. executableFile is reset to the
             // executable path by every checkHazusInstallationPath call.
-            FileInfo patchSqlFile = new FileInfo(currentDir.DirectoryName + "\\Dr19050syHazusDB.sql");
+            FileInfo patchSqlFile = new FileInfo(executableFile.DirectoryName + "\\Dr19050syHazusDB.sql");
             if (!patchSqlFile.Exists)
             {
                 MessageBox.Show("Can not locate Dr19050syHazusDB.sql, please check Hazus-MH support.", "Hazus-MH Patch", MessageBoxButtons.OK);
                 return false;
             }
             SqlConnectionStringBuilder connectionBuilder = new SqlConnectionStringBuilder();
-            connectionBuilder.DataSource = severName;
+            connectionBuilder.DataSource = serverName;
             connectionBuilder.InitialCatalog = "syHazus";
             connectionBuilder.UserID = sqlUserId;
             connectionBuilder.Password = sqlPassword;
@@ -109,7 +109,7 @@ namespace Dr19050huDamLossFunFix
                 command.Connection = connection;
                 command.Transaction = tran;
 
-                command.CommandText = System.IO.File.ReadAllText(currentDir.DirectoryName + "\\Dr19050syHazusDB.sql");
+                command.CommandText = System.IO.File.ReadAllText(executableFile.DirectoryName + "\\Dr19050syHazusDB.sql");
                 command.ExecuteNonQuery();
                 tran.Commit();
                
@@ -137,30 +137,30 @@ namespace Dr19050huDamLossFunFix
 
         }
         /// <summary>
-        /// targetFielName must start with a backslash because it is appended directly to the
+        /// targetFileName must start with a backslash because it is appended directly to the
         /// install root. For example, root C:\H and \bin\hu\huaAnalysis.dll give
         /// C:\H\bin\hu\huaAnalysis.dll, and the backup goes to C:\H\bin\hu\huaAnalysis.dll.org. A
         /// later run overwrites that backup.
         /// </summary>
-        private bool patchFile(string sourceFileName, string targetFielName)
+        private bool patchFile(string sourceFileName, string targetFileName)
         {
-            FileInfo fileToBePatched = new FileInfo(Hazus_MH_Path + targetFielName);
+            FileInfo fileToBePatched = new FileInfo(Hazus_MH_Path + targetFileName);
             if (fileToBePatched.Exists)
             {
                 try
                 {
                     //backup it original
-                    System.IO.File.Copy(Hazus_MH_Path + targetFielName, Hazus_MH_Path + targetFielName + ".org", true);
+                    System.IO.File.Copy(Hazus_MH_Path + targetFileName, Hazus_MH_Path + targetFileName + ".org", true);
                     try
                     {
                         //copy the new file.
-                        System.IO.File.Copy(currentDir.DirectoryName + "\\" + sourceFileName, Hazus_MH_Path + targetFielName, true);
+                        System.IO.File.Copy(executableFile.DirectoryName + "\\" + sourceFileName, Hazus_MH_Path + targetFileName, true);
                     }
                     catch (Exception)
                     {
                         // The replacement copy threw, so the backup made just before is deleted
                         // and only the target file remains.
-                        System.IO.File.Delete(Hazus_MH_Path + targetFielName + ".org");
+                        System.IO.File.Delete(Hazus_MH_Path + targetFileName + ".org");
                         MessageBox.Show("There is an exception while patching Hurricane Loss, please contact Hazus-MH support.", "Hazus-MH Patch", MessageBoxButtons.OK);
                         return false;
                     }
@@ -175,7 +175,7 @@ namespace Dr19050huDamLossFunFix
                 try
                 {
                     //copy the new file.
-                    System.IO.File.Copy(currentDir.DirectoryName + "\\" + sourceFileName, Hazus_MH_Path + targetFielName, true);
+                    System.IO.File.Copy(executableFile.DirectoryName + "\\" + sourceFileName, Hazus_MH_Path + targetFileName, true);
                 }
                 catch (Exception)
                 { 
@@ -245,7 +245,7 @@ namespace Dr19050huDamLossFunFix
             Application.Exit();
         }
 
-        private void btnOKs_Click(object sender, EventArgs e)
+        private void btnStartPatch_Click(object sender, EventArgs e)
         {
             if (patchDR19050()) {
                 MessageBox.Show("Pacthing successed", "Hazus-MH", MessageBoxButtons.OK);
@@ -284,9 +284,9 @@ namespace Dr19050huDamLossFunFix
             //Get Hurricane Loss Patch Location
             Assembly executingAssemblyInfo = Assembly.GetExecutingAssembly();
             string str = executingAssemblyInfo.Location;
-            currentDir = new FileInfo(str);
+            executableFile = new FileInfo(str);
             //back to the parent directory. assuming Hazus_MH_Path\working\dr19050he\
-            DirectoryInfo Hazus_MH1 = currentDir.Directory.Parent;
+            DirectoryInfo Hazus_MH1 = executableFile.Directory.Parent;
 
             // As in Program, Settings.xml is expected in the parent of the executable's folder. If
             // the file is missing, the method returns without patching.
@@ -325,8 +325,8 @@ namespace Dr19050huDamLossFunFix
             xmlDoc.Load(file.FullName);
             XmlNode node;
             node = xmlDoc.SelectSingleNode("/HazusSettings/General/ServerName");
-            severName = node?.InnerText.Trim();
-            if (string.IsNullOrEmpty(severName))
+            serverName = node?.InnerText.Trim();
+            if (string.IsNullOrEmpty(serverName))
             {
                 bResult = false;
             }
@@ -366,7 +366,7 @@ namespace Dr19050huDamLossFunFix
             //Get Hurricane Loss Patch Location
             Assembly executingAssemblyInfo = Assembly.GetExecutingAssembly();
             string str = executingAssemblyInfo.Location;
-            currentDir = new FileInfo(str);
+            executableFile = new FileInfo(str);
           
             return bResult;
         }
@@ -408,8 +408,8 @@ namespace Dr19050huDamLossFunFix
         {
             this.btnSelectFolder = new System.Windows.Forms.Button();
             this.listView = new System.Windows.Forms.ListView();
-            this.butnCancel = new System.Windows.Forms.Button();
-            this.btnOKs = new System.Windows.Forms.Button();
+            this.btnCancel = new System.Windows.Forms.Button();
+            this.btnStartPatch = new System.Windows.Forms.Button();
             this.columnFolder = new System.Windows.Forms.ColumnHeader();
             this.columnStatus = new System.Windows.Forms.ColumnHeader();
             this.SuspendLayout();
@@ -422,7 +422,7 @@ namespace Dr19050huDamLossFunFix
             this.btnSelectFolder.TabIndex = 0;
             this.btnSelectFolder.Text = "Select Hazus-MH Folder";
             this.btnSelectFolder.UseVisualStyleBackColor = true;
-            this.btnSelectFolder.Click += new System.EventHandler(this.btnOk_Click);
+            this.btnSelectFolder.Click += new System.EventHandler(this.btnSelectFolder_Click);
             // 
             // listView
             // 
@@ -449,34 +449,34 @@ namespace Dr19050huDamLossFunFix
             // 
             this.columnStatus.Text = "Status";
             // 
-            // butnCancel
+            // btnCancel
             // 
-            this.butnCancel.Location = new System.Drawing.Point(312, 117);
-            this.butnCancel.Name = "butnCancel";
-            this.butnCancel.Size = new System.Drawing.Size(108, 23);
-            this.butnCancel.TabIndex = 2;
-            this.butnCancel.Text = "Cancel";
-            this.butnCancel.UseVisualStyleBackColor = true;
-            this.butnCancel.Click += new System.EventHandler(this.butnCancel_Click);
+            this.btnCancel.Location = new System.Drawing.Point(312, 117);
+            this.btnCancel.Name = "btnCancel";
+            this.btnCancel.Size = new System.Drawing.Size(108, 23);
+            this.btnCancel.TabIndex = 2;
+            this.btnCancel.Text = "Cancel";
+            this.btnCancel.UseVisualStyleBackColor = true;
+            this.btnCancel.Click += new System.EventHandler(this.butnCancel_Click);
             // 
-            // btnOKs
+            // btnStartPatch
             // 
-            this.btnOKs.Location = new System.Drawing.Point(166, 117);
-            this.btnOKs.Name = "btnOKs";
-            this.btnOKs.Size = new System.Drawing.Size(140, 23);
-            this.btnOKs.TabIndex = 3;
-            this.btnOKs.Text = "Start Patch";
-            this.btnOKs.UseVisualStyleBackColor = true;
-            this.btnOKs.Visible = false;
-            this.btnOKs.Click += new System.EventHandler(this.btnOKs_Click);
+            this.btnStartPatch.Location = new System.Drawing.Point(166, 117);
+            this.btnStartPatch.Name = "btnStartPatch";
+            this.btnStartPatch.Size = new System.Drawing.Size(140, 23);
+            this.btnStartPatch.TabIndex = 3;
+            this.btnStartPatch.Text = "Start Patch";
+            this.btnStartPatch.UseVisualStyleBackColor = true;
+            this.btnStartPatch.Visible = false;
+            this.btnStartPatch.Click += new System.EventHandler(this.btnStartPatch_Click);
             // 
             // MainForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(448, 164);
-            this.Controls.Add(this.btnOKs);
-            this.Controls.Add(this.butnCancel);
+            this.Controls.Add(this.btnStartPatch);
+            this.Controls.Add(this.btnCancel);
             this.Controls.Add(this.listView);
             this.Controls.Add(this.btnSelectFolder);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
@@ -492,8 +492,8 @@ namespace Dr19050huDamLossFunFix
 
         private Button btnSelectFolder;
         private ListView listView;
-        private Button butnCancel;
-        private Button btnOKs;
+        private Button btnCancel;
+        private Button btnStartPatch;
         private ColumnHeader columnFolder;
         private ColumnHeader columnStatus;
 

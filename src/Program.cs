@@ -14,11 +14,11 @@ namespace Dr19050huDamLossFunFix
     /// </summary>
     static class Program
     {
-        private static string severName;
+        private static string serverName;
         private static string sqlPassword;
         private static string sqlUserId;
         private static string Hazus_MH_Path;
-        private static FileInfo currentDir;
+        private static FileInfo executableFile;
         public static string systemCatalog { get; private set; }
 
         /// <summary>
@@ -38,9 +38,9 @@ namespace Dr19050huDamLossFunFix
             //Get Hurricane Loss Patch Location
             Assembly executingAssemblyInfo = Assembly.GetExecutingAssembly();
             string str = executingAssemblyInfo.Location;
-            currentDir = new FileInfo(str);
+            executableFile = new FileInfo(str);
             //back to the parent directory. assuming Hazus_MH_Path\working\dr19050he\
-            DirectoryInfo Hazus_MH1 = currentDir.Directory.Parent;
+            DirectoryInfo Hazus_MH1 = executableFile.Directory.Parent;
             // Settings.xml is expected in the parent of the executable's folder. For example, an
             // executable at C:\A\B\p.exe makes this look for C:\A\Settings.xml.
             FileInfo settingXmlFile = new FileInfo(Hazus_MH1.FullName+"\\Settings.xml");
@@ -71,8 +71,8 @@ namespace Dr19050huDamLossFunFix
             xmlDoc.Load(file.FullName);
             XmlNode node;
             node = xmlDoc.SelectSingleNode("/HazusSettings/General/ServerName");
-            severName = node?.InnerText.Trim();
-            if (string.IsNullOrEmpty(severName))
+            serverName = node?.InnerText.Trim();
+            if (string.IsNullOrEmpty(serverName))
             {
                 bResult = false;
             }
@@ -108,7 +108,7 @@ namespace Dr19050huDamLossFunFix
             //Get Hurricane Loss Patch Location
             Assembly executingAssemblyInfo = Assembly.GetExecutingAssembly();
             string str = executingAssemblyInfo.Location;
-            currentDir = new FileInfo(str);
+            executableFile = new FileInfo(str);
           
             return bResult;
         }
@@ -117,7 +117,7 @@ namespace Dr19050huDamLossFunFix
             if (!patchFile("huaAnalysis.dll", "\\bin\\hu\\huaAnalysis.dll")) { return false; }
             if (!patchFile("huAggrAnalysisFunctions.Loss", "\\Data\\HU\\huAggrAnalysisFunctions.Loss")) { return false; }
 
-            FileInfo patchSqlFile = new FileInfo(currentDir.DirectoryName + "\\Dr19050syHazusDB.sql");
+            FileInfo patchSqlFile = new FileInfo(executableFile.DirectoryName + "\\Dr19050syHazusDB.sql");
             if (!patchSqlFile.Exists)
             {
                 MessageBox.Show("Can not locate Dr19050syHazusDB.sql, please contact the Hazus Help Desk for assistance with installing the patch.", "Hazus-MH Patch", MessageBoxButtons.OK);
@@ -188,24 +188,24 @@ namespace Dr19050huDamLossFunFix
         /// backslash-led relative path, and an existing file is first backed up to the same name
         /// plus .org, overwriting any older backup.
         /// </summary>
-        private static bool patchFile(string sourceFileName,string targetFielName )
+        private static bool patchFile(string sourceFileName,string targetFileName )
         {
-            FileInfo fileToBePatched = new FileInfo(Hazus_MH_Path + targetFielName);
+            FileInfo fileToBePatched = new FileInfo(Hazus_MH_Path + targetFileName);
             if (fileToBePatched.Exists)
             {
                 try
                 {
                     //backup it original
-                    System.IO.File.Copy(Hazus_MH_Path + targetFielName, Hazus_MH_Path + targetFielName+".org", true);
+                    System.IO.File.Copy(Hazus_MH_Path + targetFileName, Hazus_MH_Path + targetFileName+".org", true);
                     try
                     {
                         //copy the new file.
-                        System.IO.File.Copy(currentDir.DirectoryName + "\\" + sourceFileName, Hazus_MH_Path + targetFielName, true);
+                        System.IO.File.Copy(executableFile.DirectoryName + "\\" + sourceFileName, Hazus_MH_Path + targetFileName, true);
                     } catch(Exception)
                     {
                         // The new copy failed, so the fresh backup is removed and only the target
                         // file remains.
-                        System.IO.File.Delete(Hazus_MH_Path + targetFielName + ".org");
+                        System.IO.File.Delete(Hazus_MH_Path + targetFileName + ".org");
                         MessageBox.Show("There is an exception while patching Hurricane Loss, please contact the Hazus Help Desk for assistance with installing the patch.", "Hazus-MH Patch", MessageBoxButtons.OK);
                         return false;
                     }
@@ -218,7 +218,7 @@ namespace Dr19050huDamLossFunFix
             else {
                 try{
                     //copy the new file.
-                    System.IO.File.Copy(currentDir.DirectoryName + "\\" + sourceFileName, Hazus_MH_Path + targetFielName, true);
+                    System.IO.File.Copy(executableFile.DirectoryName + "\\" + sourceFileName, Hazus_MH_Path + targetFileName, true);
                 }catch (Exception){ 
                     MessageBox.Show("There is an exception while patching Hurricane Loss, please contact the Hazus Help Desk for assistance with installing the patch.", "", MessageBoxButtons.OK);
                     return false;
