@@ -53,7 +53,7 @@ namespace Dr19050huDamLossFunFix
                 // The chosen folder must itself be the install root that holds Settings.xml.
                 FileInfo settingXmlFile = new FileInfo(dialog.FileName + "\\Settings.xml");
                 if (!settingXmlFile.Exists){
-                    DialogResult msgResult = MessageBox.Show(@dialog.FileName + " is not a HAZUS-MH installed root directory.", "Hazus-MH Patch", MessageBoxButtons.OK);
+                    DialogResult msgResult = MessageBox.Show(dialog.FileName + " is not a HAZUS-MH installed root directory.", "Hazus-MH Patch", MessageBoxButtons.OK);
                     if(msgResult==DialogResult.OK){
                         return;
                     }
@@ -95,8 +95,7 @@ namespace Dr19050huDamLossFunFix
             connectionBuilder.InitialCatalog = "syHazus";
             connectionBuilder.UserID = sqlUserId;
             connectionBuilder.Password = sqlPassword;
-            string connectionStr = connectionBuilder.ConnectionString;
-            SqlConnection connection = new SqlConnection(connectionStr);
+            SqlConnection connection = new SqlConnection(connectionBuilder.ConnectionString);
             SqlTransaction tran = null;
             try
             {
@@ -282,9 +281,7 @@ namespace Dr19050huDamLossFunFix
         private void checkHazusInstallationPath()
         {
             //Get Hurricane Loss Patch Location
-            Assembly executingAssemblyInfo = Assembly.GetExecutingAssembly();
-            string str = executingAssemblyInfo.Location;
-            executableFile = new FileInfo(str);
+            executableFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
             //back to the parent directory. assuming Hazus_MH_Path\working\dr19050he\
             DirectoryInfo Hazus_MH1 = executableFile.Directory.Parent;
 
@@ -364,9 +361,7 @@ namespace Dr19050huDamLossFunFix
                 Hazus_MH_Path = file.DirectoryName;
             }
             //Get Hurricane Loss Patch Location
-            Assembly executingAssemblyInfo = Assembly.GetExecutingAssembly();
-            string str = executingAssemblyInfo.Location;
-            executableFile = new FileInfo(str);
+            executableFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
           
             return bResult;
         }

@@ -36,9 +36,7 @@ namespace Dr19050huDamLossFunFix
         private static void checkHazusInstallationPath()
         {
             //Get Hurricane Loss Patch Location
-            Assembly executingAssemblyInfo = Assembly.GetExecutingAssembly();
-            string str = executingAssemblyInfo.Location;
-            executableFile = new FileInfo(str);
+            executableFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
             //back to the parent directory. assuming Hazus_MH_Path\working\dr19050he\
             DirectoryInfo Hazus_MH1 = executableFile.Directory.Parent;
             // Settings.xml is expected in the parent of the executable's folder. For example, an
@@ -46,7 +44,7 @@ namespace Dr19050huDamLossFunFix
             FileInfo settingXmlFile = new FileInfo(Hazus_MH1.FullName+"\\Settings.xml");
             if (!settingXmlFile.Exists)
             {
-               DialogResult result=  MessageBox.Show("The patch is unable to locate Hazus-MH installed directory. If the Hazus application is not fully installed on this machine and to this location, please contact the Hazus Help Desk for assistance with installing the patch.", "Hazus-MH Patch", MessageBoxButtons.OK);
+               MessageBox.Show("The patch is unable to locate Hazus-MH installed directory. If the Hazus application is not fully installed on this machine and to this location, please contact the Hazus Help Desk for assistance with installing the patch.", "Hazus-MH Patch", MessageBoxButtons.OK);
             }else{
                 // If validation fails, no message is shown and the program just ends.
                 if (checkHazusInstallationPath(settingXmlFile)){
@@ -106,9 +104,7 @@ namespace Dr19050huDamLossFunFix
                 Hazus_MH_Path = file.DirectoryName;
             }
             //Get Hurricane Loss Patch Location
-            Assembly executingAssemblyInfo = Assembly.GetExecutingAssembly();
-            string str = executingAssemblyInfo.Location;
-            executableFile = new FileInfo(str);
+            executableFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
           
             return bResult;
         }
@@ -150,12 +146,6 @@ namespace Dr19050huDamLossFunFix
             {
                 using (Process exeProcess = new Process())
                 {
-                    string arg = "no";
-                    if (!string.IsNullOrEmpty(info.Arguments))
-                    {
-                        arg = "\"" + info.Arguments + "\"";
-                    }
-
                     exeProcess.StartInfo = info;
 
                     exeProcess.Start();
