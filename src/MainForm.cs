@@ -239,7 +239,7 @@ namespace Dr19050huDamLossFunFix
             }
         }
 
-        private void butnCancel_Click(object sender, EventArgs e)
+        private void btnCancel_Click(object sender, EventArgs e)
         {
             Application.Exit();
         }
@@ -452,7 +452,7 @@ namespace Dr19050huDamLossFunFix
             this.btnCancel.TabIndex = 2;
             this.btnCancel.Text = "Cancel";
             this.btnCancel.UseVisualStyleBackColor = true;
-            this.btnCancel.Click += new System.EventHandler(this.butnCancel_Click);
+            this.btnCancel.Click += new System.EventHandler(this.btnCancel_Click);
             // 
             // btnStartPatch
             // 
